@@ -1,0 +1,23 @@
+-- Tables and columns that the daily cash-flow detail statements read.
+CREATE TABLE Cariler (CariId int PRIMARY KEY, Kodu nvarchar(50), Adi nvarchar(200));
+CREATE TABLE ProjeKodlari (Id int PRIMARY KEY, Kodu nvarchar(50), Adi nvarchar(200));
+CREATE TABLE Dovizturleri (DovizTuru int PRIMARY KEY, MerkezBankasıKodu nvarchar(10));
+CREATE TABLE DovizKurlari (DovizTuru int, Tarih datetime, AlisKuru float);
+CREATE TABLE Cekler (Tur int, Durumu int, Vade datetime, BorcluAdi nvarchar(200), Tutar float, Banka nvarchar(100), VerilenCariId int, VerenCariId int, ProjeId int, DovizTuru int, DovizTutari float, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE Senetler (Tur int, Durumu int, Vade datetime, BorcluAdi nvarchar(200), Tutar float, OdemeYeri nvarchar(100), VerilenCariId int, VerenCariId int, ProjeId int, DovizTuru int, DovizTutari float, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE VisaPoslar (PosId int PRIMARY KEY, Adi nvarchar(100));
+CREATE TABLE BankaHareketleri (HareketBelgeId int, VisaPosId int, VisaPosCozuldu int);
+CREATE TABLE CariHareketleri (Turu int, HareketBelgeId int, PosId int, CariId int, ProjeId int, Vade datetime, Tutar float, DovizTuru int, DovizTutar float, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE DigerOdemeVeAlacaklar (Grup nvarchar(100), Tarih datetime, Aciklama nvarchar(500), Odeme float, Alacak float, SirketKodu nvarchar(20));
+CREATE TABLE Kredi (Id int PRIMARY KEY, No nvarchar(50), Aciklama nvarchar(500), DovizTuru int);
+CREATE TABLE KrediOdemePlani (KrediId int, Vade datetime, TaksitTutari float, OdenenTutar float, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE Akreditifler (Id int PRIMARY KEY, No nvarchar(50), Aciklama nvarchar(500), CariId int, DovizTuru int, Durumu int, SirketKodu nvarchar(20));
+CREATE TABLE AkreditifOdemePlani (AkreditifId int, Vade datetime, TaksitTutari float, OdenenTutar float, DovizTuru int, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE Teminatlar (Id int PRIMARY KEY, Tur int, No nvarchar(50), Aciklama nvarchar(500), VerilenCariId int, VerenCariId int, DovizTuru int);
+CREATE TABLE TeminatKomisyonlari (TeminatId int, Tarih datetime, Tutar float, FaturaGeldi int, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE BankaDbsTanimlari (Id int PRIMARY KEY, No nvarchar(50), Aciklama nvarchar(500));
+CREATE TABLE BankaDbsKayitlari (TanimId int, Turu int, Kapandi int, CariId int, VadeTarihi datetime, DovizTuru int, DovizTutar float, SirketKodu nvarchar(20));
+CREATE TABLE PlanliOdemeFisi (Id int PRIMARY KEY, CariId int, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE PlanliOdemeDetayi (PlanliOdemeFisId int, Vade datetime, Tutar float, DovizTuru int, DovizTutar float, Aciklama nvarchar(500));
+CREATE TABLE Taahhutler (Tur int, Durumu int, CariId int, ProjeId int, Vade datetime, Tutar float, DovizTuru int, DovizTutar float, Aciklama nvarchar(500), SirketKodu nvarchar(20));
+CREATE TABLE Faturalar (No nvarchar(50), Tur int, CariId int, ProjeId int, Vade datetime, Tutar float, OdenenTutar float, DovizTuru int, DovizTutar float, Aciklama nvarchar(500), SirketKodu nvarchar(20));
