@@ -18,31 +18,28 @@ public sealed class CashFlowDatabase
         this.ConnectionString = $"Server=127.0.0.1,{port};User ID=test;Password=test;Encrypt=false";
         using var c = new SqlConnection(this.ConnectionString);
         c.Open();
-        Insert(c, File.ReadAllText("schema.sql"));
-        Insert(c, "INSERT INTO Cariler (CariId, Kodu, Adi) VALUES (@p0, @p1, @p2)", 1, "C1", "Ege Tekstil");
-        Insert(c, "INSERT INTO Cariler (CariId, Kodu, Adi) VALUES (@p0, @p1, @p2)", 2, "C2", "Marmara Gıda");
-        Insert(c, "INSERT INTO Kredi (Id, No, Aciklama, DovizTuru) VALUES (@p0, @p1, @p2, @p3)", 1, "K-7", "Ticari kredi", 1);
-        const string cheque = "INSERT INTO Cekler (Tur, Durumu, Vade, Tutar, VerilenCariId, SirketKodu) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)";
-        Insert(c, cheque, 2, 0, new DateTime(2026, 1, 15), 1000.0, 1, "A");
-        Insert(c, cheque, 2, 0, new DateTime(2026, 3, 1), 999.0, 1, "A");
-        const string note = "INSERT INTO Senetler (Tur, Durumu, Vade, Tutar, VerenCariId, SirketKodu) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)";
-        Insert(c, note, 1, 0, new DateTime(2026, 2, 28), 500.0, 2, "A");
-        Insert(c, note, 1, 0, new DateTime(2026, 2, 1), 700.0, 2, "B");
-        Insert(c, "INSERT INTO DigerOdemeVeAlacaklar (Grup, Tarih, Aciklama, Odeme, Alacak, SirketKodu) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", "Kira", new DateTime(2026, 2, 5), "Şubat kirası", 150.0, 0.0, "A");
-        Insert(c, "INSERT INTO KrediOdemePlani (KrediId, Vade, TaksitTutari, OdenenTutar, SirketKodu) VALUES (@p0, @p1, @p2, @p3, @p4)", 1, new DateTime(2026, 1, 1), 300.0, 100.0, "A");
-        Insert(c, "INSERT INTO Taahhutler (Tur, Durumu, CariId, Vade, Tutar, SirketKodu) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", 2, 0, 1, new DateTime(2026, 1, 25), 250.0, "A");
-        const string invoice = "INSERT INTO Faturalar (No, Tur, CariId, Vade, Tutar, OdenenTutar, SirketKodu) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)";
-        Insert(c, invoice, "F-1", 1, 2, new DateTime(2026, 1, 20), 800.0, 300.0, "A");
-        Insert(c, invoice, "F-2", 2, 1, new DateTime(2026, 1, 10), 400.0, 0.0, "A");
+        new SqlCommand(File.ReadAllText("schema.sql"), c).ExecuteNonQuery();
+        Insert(c, "Cariler", "CariId, Kodu, Adi", 1, "C1", "Ege Tekstil");
+        Insert(c, "Cariler", "CariId, Kodu, Adi", 2, "C2", "Marmara Gıda");
+        Insert(c, "Kredi", "Id, No, Aciklama, DovizTuru", 1, "K-7", "Ticari kredi", 1);
+        Insert(c, "Cekler", "Tur, Durumu, Vade, Tutar, VerilenCariId, SirketKodu", 2, 0, new DateTime(2026, 1, 15), 1000.0, 1, "A");
+        Insert(c, "Cekler", "Tur, Durumu, Vade, Tutar, VerilenCariId, SirketKodu", 2, 0, new DateTime(2026, 3, 1), 999.0, 1, "A");
+        Insert(c, "Senetler", "Tur, Durumu, Vade, Tutar, VerenCariId, SirketKodu", 1, 0, new DateTime(2026, 2, 28), 500.0, 2, "A");
+        Insert(c, "Senetler", "Tur, Durumu, Vade, Tutar, VerenCariId, SirketKodu", 1, 0, new DateTime(2026, 2, 1), 700.0, 2, "B");
+        Insert(c, "DigerOdemeVeAlacaklar", "Grup, Tarih, Aciklama, Odeme, Alacak, SirketKodu", "Kira", new DateTime(2026, 2, 5), "Şubat kirası", 150.0, 0.0, "A");
+        Insert(c, "KrediOdemePlani", "KrediId, Vade, TaksitTutari, OdenenTutar, SirketKodu", 1, new DateTime(2026, 1, 1), 300.0, 100.0, "A");
+        Insert(c, "Taahhutler", "Tur, Durumu, CariId, Vade, Tutar, SirketKodu", 2, 0, 1, new DateTime(2026, 1, 25), 250.0, "A");
+        Insert(c, "Faturalar", "No, Tur, CariId, Vade, Tutar, OdenenTutar, SirketKodu", "F-1", 1, 2, new DateTime(2026, 1, 20), 800.0, 300.0, "A");
+        Insert(c, "Faturalar", "No, Tur, CariId, Vade, Tutar, OdenenTutar, SirketKodu", "F-2", 2, 1, new DateTime(2026, 1, 10), 400.0, 0.0, "A");
     }
 
     internal string ConnectionString { get; }
 
     internal static DailyCashFlowFilter Range { get; } = new() { From = new DateTime(2026, 1, 1), To = new DateTime(2026, 2, 28) };
 
-    private static void Insert(SqlConnection c, string sql, params object[] values)
+    private static void Insert(SqlConnection c, string table, string columns, params object[] values)
     {
-        using var command = new SqlCommand(sql, c);
+        using var command = new SqlCommand($"INSERT INTO {table} ({columns}) VALUES ({string.Join(", ", values.Select((_, i) => $"@p{i}"))})", c);
         for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue($"@p{i}", values[i]);
         command.ExecuteNonQuery();
     }

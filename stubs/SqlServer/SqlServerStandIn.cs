@@ -140,8 +140,8 @@ internal static class SqlServerStandIn
             parameters.Add((name, value.Length == 0 ? null : type switch
             {
                 0x6F => Epoch.AddDays(BitConverter.ToInt32(value)).AddMilliseconds(BitConverter.ToUInt32(value, 4) / 0.3).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-                0x6D => value.Length == 8 ? BitConverter.ToDouble(value) : BitConverter.ToSingle(value),
-                _ => value.Length switch { 1 => value[0], 2 => BitConverter.ToInt16(value), 4 => BitConverter.ToInt32(value), _ => BitConverter.ToInt64(value) },
+                0x6D => BitConverter.ToDouble(value),
+                _ => value.Length == 4 ? BitConverter.ToInt32(value) : BitConverter.ToInt64(value),
             }));
         }
         return parameters;
