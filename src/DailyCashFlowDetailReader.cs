@@ -15,7 +15,7 @@ namespace Quantum.Platform.Server;
 /// </summary>
 internal static class DailyCashFlowDetailReader
 {
-    internal static Task<object> Read(SqlConnection c, SqlTransaction? tx, int timeout, string company, Quantum.Platform.Application.DailyCashFlowFilter f, CustomerAccess access, CancellationToken ct)
+    internal static Task<object> Read(SqlConnection c, SqlTransaction? tx, int timeout, string company, DailyCashFlowFilter f, CustomerAccess access, CancellationToken ct)
         => CashFlowDetailReader.Read(
             c,
             tx,
