@@ -25,7 +25,7 @@ internal static class CashFlowDetailReader
     /// </summary>
     private const string OpenInvoices = "SELECT [Tip]=CASE t.Tur WHEN 1 THEN 'Açık Satış Faturaları' ELSE 'Açık Alış Faturaları' END,[Vade]=t.Vade,[Borc]=t.No, [Ay]=" + Ay + ", [Yil]=DATEPART(year,t.Vade), [Odeme]=CASE WHEN t.Tur=2 THEN t.Tutar-t.OdenenTutar ELSE 0 END,[Tahsilat]=CASE WHEN t.Tur=1 THEN t.Tutar-t.OdenenTutar ELSE 0 END,[Banka]='',[CariHesap]=ISNULL((SELECT Adi FROM Cariler WHERE CariId=t.CariId),''), [ProjeKodu]=ISNULL((SELECT Kodu FROM ProjeKodlari WHERE Id=t.ProjeId),''),[ProjeAciklamasi]=ISNULL((SELECT Adi FROM ProjeKodlari WHERE Id=t.ProjeId),''), [DovizliOdeme]=CASE WHEN t.Tur<>2 THEN 0 WHEN ISNULL(t.DovizTuru,1)<=1 THEN t.Tutar-t.OdenenTutar ELSE ISNULL(t.DovizTutar,0) END, [DovizliTahsilat]=CASE WHEN t.Tur<>1 THEN 0 WHEN ISNULL(t.DovizTuru,1)<=1 THEN t.Tutar-t.OdenenTutar ELSE ISNULL(t.DovizTutar,0) END, [DovizTuruYazi]=CASE WHEN ISNULL(t.DovizTuru,1)<=1 THEN 'TRY' ELSE ISNULL((SELECT TOP 1 MerkezBankasıKodu FROM Dovizturleri WHERE DovizTuru=t.DovizTuru),'') END, [Aciklama]=t.Aciklama, [CariHesapKodu]=ISNULL((SELECT Kodu FROM Cariler WHERE CariId=t.CariId),'') FROM Faturalar t WHERE t.OdenenTutar<t.Tutar AND t.Vade>=@TARIHBAS AND t.Vade<=@TARIHBIT AND t.SirketKodu=@company AND t.Tur=";
 
-    internal static async Task<object> Read(SqlConnection c, SqlTransaction? tx, int timeout, string company, CashFlowDetailRequest request, CustomerAccess access, CancellationToken ct)
+    internal static async Task<object> Read(SqlConnection connection, SqlTransaction? tx, int timeout, string company, CashFlowDetailRequest request, CustomerAccess access, CancellationToken ct)
     {
         var statements = request.Statements.ToList();
         if (request.IncludeCommitments) statements.Add(Commitments);
@@ -34,7 +34,7 @@ internal static class CashFlowDetailReader
         var rows = new List<Dictionary<string, object?>>();
         foreach (var sql in statements)
         {
-            using var command = new SqlCommand(sql, c, tx) { CommandTimeout = timeout };
+            using var command = new SqlCommand(sql, connection, tx) { CommandTimeout = timeout };
             command.Parameters.Add("@TARIHBAS", SqlDbType.DateTime).Value = request.From;
             command.Parameters.Add("@TARIHBIT", SqlDbType.DateTime).Value = request.To;
             command.Parameters.AddWithValue("@company", company);

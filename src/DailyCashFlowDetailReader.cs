@@ -15,15 +15,15 @@ namespace Quantum.Platform.Server;
 /// </summary>
 internal static class DailyCashFlowDetailReader
 {
-    internal static Task<object> Read(SqlConnection c, SqlTransaction? tx, int timeout, string company, DailyCashFlowFilter f, CustomerAccess access, CancellationToken ct)
+    internal static Task<object> Read(SqlConnection connection, SqlTransaction? tx, int timeout, string company, DailyCashFlowFilter filter, CustomerAccess access, CancellationToken ct)
         => CashFlowDetailReader.Read(
-            c,
+            connection,
             tx,
             timeout,
             company,
             new CashFlowDetailRequest(
-                f.From,
-                f.To,
+                filter.From,
+                filter.To,
                 [@"SELECT [Tip]='Borç Çekleri',[Vade]=Vade,[Borc]=BorcluAdi, [Ay]=(Select CASE DATEPART(month, Vade) WHEN 1 THEN '01-Ocak' WHEN 2 THEN '02-Subat' WHEN 3 THEN '03-Mart'WHEN 4 THEN '04-Nisan' WHEN 5 THEN '05-Mayis' WHEN 6 THEN '06-Haziran' WHEN 7 THEN '07-Temmuz' WHEN 8 THEN '08-Agustos' WHEN 9 THEN '09-Eylül' WHEN 10 THEN'10-Ekim'WHEN 11 THEN'11-Kasim'WHEN 12 THEN '12-Aralik'                 ELSE DATENAME(month,Vade)  End ),              [Yil]= DATEPART(year, Vade), [Odeme]=Tutar,Tahsilat=0 ,[Banka]=Banka ,[CariHesap] =(SELECT Adi FROM Cariler  WHERE CariId=Cekler.VerilenCariId), [ProjeKodu]=(SELECT Kodu FROM ProjeKodlari  WHERE Id=Cekler.ProjeId),[ProjeAciklamasi]=(SELECT Adi FROM ProjeKodlari  WHERE Id=Cekler.ProjeId), [DovizliOdeme]=DovizTutari,[DovizliTahsilat]=0,[DovizTuruYazi]=(Select MerkezBankasıKodu from  Dovizturleri where Dovizturleri.DovizTuru=Cekler.DovizTuru ) ,[Aciklama]=Aciklama ,[CariHesapKodu]=(SELECT Kodu FROM Cariler WHERE CariId=Cekler.VerilenCariId)  FROM  Cekler where Tur=2 and Durumu in(0,1,2,3) and  Vade>=@TARIHBAS  AND  Vade<=@TARIHBIT  And SirketKodu=@company",
 @"SELECT [Tip]='Müşteri Çekleri',[Vade]=Vade,[Borc]=BorcluAdi, [Ay]=(Select CASE DATEPART(month, Vade) WHEN 1 THEN '01-Ocak' WHEN 2 THEN '02-Subat' WHEN 3 THEN '03-Mart'WHEN 4 THEN '04-Nisan' WHEN 5 THEN '05-Mayis' WHEN 6 THEN '06-Haziran' WHEN 7 THEN '07-Temmuz' WHEN 8 THEN '08-Agustos' WHEN 9 THEN '09-Eylül' WHEN 10 THEN'10-Ekim'WHEN 11 THEN'11-Kasim'WHEN 12 THEN '12-Aralik'                 ELSE DATENAME(month,Vade)  End ),              [Yil]= DATEPART(year, Vade), [Odeme]=0,Tahsilat=Tutar ,[Banka]=Banka ,[CariHesap] =(SELECT Adi FROM Cariler  WHERE CariId=Cekler.VerenCariId), [ProjeKodu]=(SELECT Kodu FROM ProjeKodlari  WHERE Id=Cekler.ProjeId),[ProjeAciklamasi]=(SELECT Adi FROM ProjeKodlari  WHERE Id=Cekler.ProjeId), [DovizliOdeme]=0,[DovizliTahsilat]=DovizTutari,[DovizTuruYazi]=(Select MerkezBankasıKodu from  Dovizturleri where Dovizturleri.DovizTuru=Cekler.DovizTuru ) ,[Aciklama]=Aciklama ,[CariHesapKodu]=(SELECT Kodu FROM Cariler WHERE CariId=Cekler.VerenCariId)  FROM  Cekler where Tur=1 and Durumu in(0,2,3) and  Vade>=@TARIHBAS  AND  Vade<=@TARIHBIT  And SirketKodu=@company",
 @"SELECT [Tip]='Satıcıya Ciro Edilen Müşteri Çekleri',[Vade]=Vade,[Borc]=BorcluAdi,  [Ay]=(Select CASE DATEPART(month, Vade) WHEN 1 THEN '01-Ocak' WHEN 2 THEN '02-Subat' WHEN 3 THEN '03-Mart'WHEN 4 THEN '04-Nisan' WHEN 5 THEN '05-Mayis' WHEN 6 THEN '06-Haziran' WHEN 7 THEN '07-Temmuz' WHEN 8 THEN '08-Agustos' WHEN 9 THEN '09-Eylül' WHEN 10 THEN'10-Ekim'WHEN 11 THEN'11-Kasim'WHEN 12 THEN '12-Aralik'                 ELSE DATENAME(month,Vade)  End ),              [Yil]= DATEPART(year, Vade), [Odeme]=Tutar,Tahsilat=0 ,[Banka]=Banka ,[CariHesap] =(SELECT Adi FROM Cariler  WHERE CariId=Cekler.VerilenCariId), [ProjeKodu]=(SELECT Kodu FROM ProjeKodlari  WHERE Id=Cekler.ProjeId),[ProjeAciklamasi]=(SELECT Adi FROM ProjeKodlari  WHERE Id=Cekler.ProjeId), [DovizliOdeme]=DovizTutari,[DovizliTahsilat]=0,[DovizTuruYazi]=(Select MerkezBankasıKodu from  Dovizturleri where Dovizturleri.DovizTuru=Cekler.DovizTuru ) ,[Aciklama]=Aciklama ,[CariHesapKodu]=(SELECT Kodu FROM Cariler WHERE CariId=Cekler.VerilenCariId)  FROM  Cekler where Tur=1 and Durumu in(1) and  Vade>=@TARIHBAS  AND  Vade<=@TARIHBIT And SirketKodu=@company",
@@ -41,7 +41,7 @@ internal static class DailyCashFlowDetailReader
                 IncludeCommitments: true,
                 IncludeOpenReceivableInvoices: true,
                 IncludeOpenPayableInvoices: true,
-                Filter: f),
+                Filter: filter),
             access,
             ct);
 }
