@@ -7,7 +7,7 @@ namespace Quantum.Platform.Server;
 /// Supplies the fixed set of SQL statements for the daily cash-flow detail and hands them to
 /// CashFlowDetailReader with the caller's connection, transaction, timeout, company and access.
 /// Each statement returns one kind of expected movement, and all of them produce the same sixteen
-/// columns in the same order: Tip, date, Borc, Ay, Yil, Odeme, Tahsilat, Banka, CariHesap,
+/// columns in the same order: Tip, Vade, Borc, Ay, Yil, Odeme, Tahsilat, Banka, CariHesap,
 /// ProjeKodu, ProjeAciklamasi, DovizliOdeme, DovizliTahsilat, DovizTuruYazi, Aciklama,
 /// CariHesapKodu. The statement over DigerOdemeVeAlacaklar uses other names and unnamed literals,
 /// so position is the only thing lining it up with the rest. Any column added, removed or moved
